@@ -61,9 +61,13 @@ public sealed class LauncherTests : IDisposable
             search.WaitForExit();
             Assert.Equal(0, search.ExitCode);
         }
-        Process.Start("xdotool", "key Return")!.WaitForExit();
+        // A dialog that has just appeared may not take keys yet, so Return is pressed until it closes.
+        for (int i = 0; i < 60 && !launcher.WaitForExit(500); i++)
+        {
+            Process.Start("xdotool", "key Return")!.WaitForExit();
+        }
 
-        Assert.True(launcher.WaitForExit(60000));
+        Assert.True(launcher.HasExited);
         Assert.Equal(0, launcher.ExitCode);
         Assert.DoesNotContain("powershell.exe", launcher.StandardOutput.ReadToEnd());
     }
