@@ -169,12 +169,6 @@ internal static class Program
         {
             byte[] leftHash = sha256.ComputeHash(left);
             byte[] rightHash = sha256.ComputeHash(right);
-            // Both hashes come from SHA-256 and are always 32 bytes, so this check cannot fail in
-            // practice.
-            if (leftHash.Length != rightHash.Length)
-            {
-                return false;
-            }
 
             // Every byte is compared without an early exit, and the result is zero only when all
             // of them match.
